@@ -85,11 +85,12 @@ namespace EnviromentSendConsole
                     }
         }
         
-        static async void Sets(List<KeyValuePair<string, string>> nvc)
+        static void Sets(List<KeyValuePair<string, string>> nvc)
         {
                 using (var client = new WebClient())
                 {
                     var uri = "https://www.branefen.example/eyemot/";
+                    uri = Environment.GetEnvironmentVariable("UPLOAD_URL") ?? uri;
 
                     var postData = new System.Collections.Specialized.NameValueCollection();
 
