@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -36,6 +37,21 @@ namespace Tests
 
             Assert.Equal(0, code);
             Assert.Contains("System.Net.WebException", output);
+        }
+
+        [Fact]
+        public void KeepsTheActiveVideoControllerBesideAnInactiveOne()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(dir, "xrandr"), "#!/bin/sh\nprintf 'Screen 0:\\nDP-1 connected\\n   1920x1080     60.00*+\\nHDMI-1 connected\\n   1280x720      60.00 +\\n'\n");
+            File.SetUnixFileMode(Path.Combine(dir, "xrandr"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var environment = new Dictionary<string, string> { ["PATH"] = dir + ":" + Environment.GetEnvironmentVariable("PATH"), ["DISPLAY"] = ":9", ["UPLOAD_URL"] = "http://127.0.0.1:" + Programs.FreePort() + "/eyemot/" };
+            var (code, output) = Programs.Run("EnviromentSendConsole", environment, "TestGame", "1.2.3");
+            Directory.Delete(dir, true);
+
+            Assert.Equal(0, code);
+            Assert.Contains("Width::1920", output.Split('\n'));
+            Assert.Contains("FPS::60", output.Split('\n'));
         }
     }
 }

@@ -150,10 +150,10 @@ namespace EnviromentSendConsole
 			gpu = mo["Caption"].ToString();
 			gpu_api = "Unknown";
 			// On machines with several video controllers, only the last instance's values are
-			// kept, and a null property here throws.
-			fps = mo["CurrentRefreshRate"].ToString();
-			width = mo["CurrentHorizontalResolution"].ToString();
-			height = mo["CurrentVerticalResolution"].ToString();
+			// kept; an inactive controller's null values leave the earlier ones in place.
+			fps = mo["CurrentRefreshRate"]?.ToString() ?? fps;
+			width = mo["CurrentHorizontalResolution"]?.ToString() ?? width;
+			height = mo["CurrentVerticalResolution"]?.ToString() ?? height;
   		}  
         
 	}

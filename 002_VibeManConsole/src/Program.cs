@@ -96,7 +96,7 @@ namespace VibeMan_Console
 
                                     _portname = _portName;
                                     vibeman_ver = "β1";
-                                    break;
+                                    return;
                                 }
                             }
                             port.DiscardInBuffer();

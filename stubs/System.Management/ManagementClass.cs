@@ -44,25 +44,33 @@ namespace System.Management
                         break;
                     }
                     // An output's mode lines are indented below it; its current mode is marked '*'.
-                    string output = null;
+                    // A connected output with no current mode is an inactive controller, whose
+                    // current values are null, as WMI gives them.
+                    ManagementObject output = null;
                     foreach (var line in (Run("xrandr", "--current") ?? "").Split('\n'))
                     {
                         if (!line.StartsWith(" "))
                         {
                             var connected = Regex.Match(line, @"^(\S+) connected");
-                            output = connected.Success ? connected.Groups[1].Value : null;
+                            output = connected.Success ? new ManagementObject
+                            {
+                                ["Caption"] = connected.Groups[1].Value,
+                                ["CurrentHorizontalResolution"] = null,
+                                ["CurrentVerticalResolution"] = null,
+                                ["CurrentRefreshRate"] = null,
+                            } : null;
+                            if (output != null)
+                            {
+                                instances.Add(output);
+                            }
                             continue;
                         }
                         var mode = Regex.Match(line, @"^\s+(\d+)x(\d+)\S*\s.*?([\d.]+)\*");
                         if (output != null && mode.Success)
                         {
-                            instances.Add(new ManagementObject
-                            {
-                                ["Caption"] = output,
-                                ["CurrentHorizontalResolution"] = uint.Parse(mode.Groups[1].Value),
-                                ["CurrentVerticalResolution"] = uint.Parse(mode.Groups[2].Value),
-                                ["CurrentRefreshRate"] = (uint)Math.Round(double.Parse(mode.Groups[3].Value, Globalization.CultureInfo.InvariantCulture)),
-                            });
+                            output["CurrentHorizontalResolution"] = uint.Parse(mode.Groups[1].Value);
+                            output["CurrentVerticalResolution"] = uint.Parse(mode.Groups[2].Value);
+                            output["CurrentRefreshRate"] = (uint)Math.Round(double.Parse(mode.Groups[3].Value, Globalization.CultureInfo.InvariantCulture));
                         }
                     }
                     break;
