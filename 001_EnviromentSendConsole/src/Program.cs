@@ -109,9 +109,8 @@ namespace EnviromentSendConsole
         {
 		ManagementClass mc = new ManagementClass("Win32_OperatingSystem");
 		// If there are several instances, each one overwrites the fields, so the last one wins.
-		foreach (var v in mc.GetInstances())
+		foreach (ManagementObject mo in mc.GetInstances())
  		{
-			ManagementObject mo = (ManagementObject)v;
 			os = mo["Caption"].ToString();
 			// WMI reports memory sizes in kilobytes, so dividing by 1024 gives megabytes with
 			// integer truncation, e.g. 16777216 KB becomes 16384.
@@ -125,9 +124,8 @@ namespace EnviromentSendConsole
         static void GetCPU()
         {
 		ManagementClass mc = new ManagementClass("Win32_Processor");
-		foreach (var v in mc.GetInstances())
+		foreach (ManagementObject mo in mc.GetInstances())
  		{
-			ManagementObject mo = (ManagementObject)v;
 			cpu =  mo["Name"].ToString();
   		}  
         }
@@ -135,18 +133,16 @@ namespace EnviromentSendConsole
         static void GetRes()
         {
 		ManagementClass mc = new ManagementClass("Win32_DesktopMonitor");
-		foreach (var v in mc.GetInstances())
+		foreach (ManagementObject mo in mc.GetInstances())
  		{
-			ManagementObject mo = (ManagementObject)v;
   		}  
         }
 	
       static void GetVideoDev()
 	{
 		ManagementClass mc = new ManagementClass("Win32_VideoController");
-		foreach (var v in mc.GetInstances())
+		foreach (ManagementObject mo in mc.GetInstances())
  		{
-			ManagementObject mo = (ManagementObject)v;
 			gpu = mo["Caption"].ToString();
 			gpu_api = "Unknown";
 			// On machines with several video controllers, only the last instance's values are
