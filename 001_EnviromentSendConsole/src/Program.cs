@@ -37,20 +37,16 @@ namespace EnviromentSendConsole
 	    // indexing throws before anything is sent.
 	    string game = args[0];
 	    string version = args[1];
-            string w = width;
-            string h = height;
-            // The user name and machine name are sent along with the hardware details.
-            string un = System.Environment.UserName;
-            string hnm = System.Environment.MachineName;
             
             // Add throws on a duplicate key, so every key here must stay unique.
             dic.Add("Date", dt);
             dic.Add("Game", game);
             dic.Add("Version", version);
-            dic.Add("Width", w);
-            dic.Add("Height", h);
-            dic.Add("UserName", un);
-            dic.Add("Host", hnm);
+            dic.Add("Width", width);
+            dic.Add("Height", height);
+            // The user name and machine name are sent along with the hardware details.
+            dic.Add("UserName", System.Environment.UserName);
+            dic.Add("Host", System.Environment.MachineName);
             dic.Add("OS", os);
             dic.Add("CPU", cpu);
             dic.Add("GPU", gpu);
@@ -70,7 +66,7 @@ namespace EnviromentSendConsole
                     {
                 Console.WriteLine(pair.Key+"::"+pair.Value);
 
-                    list.Add(new KeyValuePair<string,string>(pair.Key,pair.Value));
+                    list.Add(pair);
                 }
 
                 try{
