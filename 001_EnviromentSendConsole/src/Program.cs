@@ -81,7 +81,7 @@ namespace EnviromentSendConsole
                     }
         }
         
-        static void Sets(List<KeyValuePair<string, string>> nvc)
+        static void Sets(List<KeyValuePair<string, string>> pairs)
         {
                 using (var client = new WebClient())
                 {
@@ -90,7 +90,7 @@ namespace EnviromentSendConsole
 
                     var postData = new System.Collections.Specialized.NameValueCollection();
 
-                    foreach (KeyValuePair<string, string> pair in nvc)
+                    foreach (KeyValuePair<string, string> pair in pairs)
                     {
                         postData.Add(pair.Key, pair.Value);
                     }
