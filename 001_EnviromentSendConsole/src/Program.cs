@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design;
 using System.Management;
 using System.Net;
-using System.Security.Principal;
 
 namespace EnviromentSendConsole
 {
