@@ -120,11 +120,11 @@ namespace VibeMan_Console
                             await Task.Delay(1500);
 
                             port.WriteLine("areyouvibeman");
-                            var str1 = port.ReadLine();
-                            var str2 = str1.Split('-');
+                            var reply = port.ReadLine();
+                            var parts = reply.Split('-');
                             // Only the text before the first '-' is compared, so any suffix after
                             // "iamvibeman2-" is accepted.
-                            if (str2[0] == "iamvibeman2")
+                            if (parts[0] == "iamvibeman2")
                             {
                                 serial_port = port;
                                 port.ReadTimeout = 1;
@@ -139,9 +139,9 @@ namespace VibeMan_Console
                             }
                             // A second line is read so that one other line arriving before the
                             // reply does not stop detection.
-                            str1 = port.ReadLine();
-                            str2 = str1.Split('-');
-                            if (str2[0] == "iamvibeman2")
+                            reply = port.ReadLine();
+                            parts = reply.Split('-');
+                            if (parts[0] == "iamvibeman2")
                             {
                                 serial_port = port;
                                 port.ReadTimeout = 1;
